@@ -52,6 +52,9 @@ public partial class App : Application
         // Re-registered on every normal start, so the entry reappears after a run that got past
         // consent.
         UninstallService.RegisterUninstallEntry();
+        // Explicit shutdown (App.xaml) kept the consent dialog's closing from ending the app; from
+        // here on, closing the main window does.
+        ShutdownMode = ShutdownMode.OnLastWindowClose;
         new MainWindow().Show();
     }
 
