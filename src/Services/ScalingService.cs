@@ -16,6 +16,13 @@ public sealed class ScalingService
     public GpuVendor Vendor { get; private set; }
     public string VendorName { get; private set; } = "Unknown GPU";
 
+    /// <summary>Classifies the primary display's adapter, so only that vendor's keys are written.</summary>
+    public void Initialize(string primaryDeviceString)
+    {
+        VendorName = primaryDeviceString;
+        Vendor = ClassifyVendor(primaryDeviceString);
+    }
+
     internal static GpuVendor ClassifyVendor(string s)
     {
         s = s.ToLowerInvariant();
