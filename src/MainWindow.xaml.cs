@@ -14,6 +14,7 @@ public partial class MainWindow : Window
     private readonly ScalingService _scaling = new();
     private readonly GameDetectionService _games = new();
     private List<DisplayMode> _stretchModes = new();
+    /// <summary>The stored profiles as last loaded; only this window writes them.</summary>
     private List<GameProfile> _profiles = new();
     /// <summary>
     /// Set while auto mode holds a game's resolution; GameDetectionService.Stop forgets the game
@@ -274,21 +275,19 @@ public partial class MainWindow : Window
     private void AutoMode_Unchecked(object sender, RoutedEventArgs e)
     {
         _games.Stop();
-        StatusText.Text = "Auto mode off.";
-        if (!_gameModeApplied) return;
+        StatusText.Text = _gameModeApplied ? "Auto mode off. " + _display.RevertToNative().Message : "Auto mode off.";
         _gameModeApplied = false;
-        StatusText.Text = "Auto mode off. " + _display.RevertToNative().Message;
     }
 
     private void UpdateWatchList() =>
-        _games.SetWatchList(GamePresets.AllExeNames.Concat(GameProfileStore.Load().Select(p => p.ExeName)));
+        _games.SetWatchList(GamePresets.AllExeNames.Concat(_profiles.Select(p => p.ExeName)));
 
     private void OnGameDetected(string exe)
     {
         // An event queued before auto mode was turned off is dropped.
         if (AutoModeBox.IsChecked != true) return;
         // A saved profile wins over the preset's suggestions.
-        var profile = GameProfileStore.Load().FirstOrDefault(p => p.ExeName.Equals(exe, StringComparison.OrdinalIgnoreCase));
+        var profile = _profiles.FirstOrDefault(p => p.ExeName.Equals(exe, StringComparison.OrdinalIgnoreCase));
         var sizes = profile is not null ? new[] { (profile.Width, profile.Height) }
             : GamePresets.IsKnownExe(exe) ? GamePresets.All.First(p => p.ExeNames.Contains(exe, StringComparer.OrdinalIgnoreCase)).Recommended
             : Array.Empty<(int, int)>();
@@ -334,10 +333,9 @@ public partial class MainWindow : Window
         }
         // GameDetectionService reports names ending in ".exe".
         if (!exe.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)) exe += ".exe";
-        var profiles = GameProfileStore.Load();
-        profiles.RemoveAll(p => p.ExeName.Equals(exe, StringComparison.OrdinalIgnoreCase));
-        profiles.Add(new GameProfile(exe, w, h));
-        SaveProfiles(profiles);
+        _profiles.RemoveAll(p => p.ExeName.Equals(exe, StringComparison.OrdinalIgnoreCase));
+        _profiles.Add(new GameProfile(exe, w, h));
+        SaveProfiles();
         StatusText.Text = $"Saved {exe} at {w}×{h}.";
     }
 
@@ -349,15 +347,14 @@ public partial class MainWindow : Window
             return;
         }
         var exe = _profiles[ProfileList.SelectedIndex].ExeName;
-        var profiles = GameProfileStore.Load();
-        profiles.RemoveAll(p => p.ExeName.Equals(exe, StringComparison.OrdinalIgnoreCase));
-        SaveProfiles(profiles);
+        _profiles.RemoveAt(ProfileList.SelectedIndex);
+        SaveProfiles();
         StatusText.Text = $"Removed {exe}.";
     }
 
-    private void SaveProfiles(List<GameProfile> profiles)
+    private void SaveProfiles()
     {
-        GameProfileStore.Save(profiles);
+        GameProfileStore.Save(_profiles);
         RefreshProfiles();
         // A running watcher takes the new names from its next poll.
         if (AutoModeBox.IsChecked == true) UpdateWatchList();
