@@ -97,14 +97,15 @@ public sealed class GameDetectionService : IDisposable
                 string? hit = watch.FirstOrDefault(running.Contains);
                 if (hit != null)
                 {
-                    lock (_gate) _activeExe = hit;
+                    // A Stop that came during the scan wins: the game is neither taken nor reported.
+                    lock (_gate) { if (!_running) return; _activeExe = hit; }
                     Log.Line($"AutoMode: detected {hit}");
                     GameDetected?.Invoke(hit);
                 }
             }
             else if (!running.Contains(active))
             {
-                lock (_gate) _activeExe = null;
+                lock (_gate) { if (!_running) return; _activeExe = null; }
                 Log.Line($"AutoMode: {active} exited");
                 GameExited?.Invoke(active);
             }
