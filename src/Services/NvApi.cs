@@ -29,7 +29,7 @@ public sealed class NvApi : IDisposable
     public enum Status : int
     {
         OK = 0, ERROR = -1, INVALID_ARGUMENT = -5, API_NOT_INITIALIZED = -4,
-        INCOMPATIBLE_STRUCT_VERSION = -8, NOT_SUPPORTED = -104
+        INVALID_HANDLE = -8, INCOMPATIBLE_STRUCT_VERSION = -9, NOT_SUPPORTED = -104
     }
 
     private const int NV_SCALING_GPU_SCALING_TO_NATIVE = 2;
