@@ -187,8 +187,12 @@ public sealed class NvCustomDisplayService
         catch (UnauthorizedAccessException) { detail = "Access denied — run as administrator."; return false; }
         catch (Exception ex) { detail = "Failed clearing CustomDisplay: " + ex.Message; return false; }
 
-        // Restart failure is ignored here; the value is already gone.
-        RestartNvidiaAdapter(out _);
+        // The value is already gone; a failed restart means only a reboot applies its removal.
+        if (!RestartNvidiaAdapter(out string restartErr))
+        {
+            detail = $"Removed the custom resolution, but adapter restart failed: {restartErr} (a reboot will apply it).";
+            return false;
+        }
         detail = "Removed the custom resolution and restarted the NVIDIA adapter.";
         return true;
     }
