@@ -108,7 +108,7 @@ public sealed class NvCustomDisplayService
         try
         {
             using var k = Registry.LocalMachine.OpenSubKey(AdapterKeyPath);
-            return k?.GetValue("CustomDisplay") as byte[];
+            return k?.GetValue(CustomDisplayValue) as byte[];
         }
         catch { return null; }
     }
@@ -161,7 +161,7 @@ public sealed class NvCustomDisplayService
 
         Log.Line($"NvCustom: setting active custom mode {width}x{height} (native timing tag='{ReadTimingTag(rec)}') to HKLM\\{AdapterKeyPath}");
 
-        if (!WriteValue("CustomDisplay", newBuf, out detail)) return false;
+        if (!WriteValue(CustomDisplayValue, newBuf, out detail)) return false;
         if (!RestartNvidiaAdapter(out string restartErr))
         {
             detail = $"CustomDisplay written for {width}x{height}, but adapter restart failed: {restartErr} (a reboot will apply it).";
@@ -182,7 +182,7 @@ public sealed class NvCustomDisplayService
         try
         {
             using var k = Registry.LocalMachine.OpenSubKey(AdapterKeyPath, writable: true);
-            k?.DeleteValue("CustomDisplay", throwOnMissingValue: false);
+            k?.DeleteValue(CustomDisplayValue, throwOnMissingValue: false);
         }
         catch (UnauthorizedAccessException) { detail = "Access denied — run as administrator."; return false; }
         catch (Exception ex) { detail = "Failed clearing CustomDisplay: " + ex.Message; return false; }
@@ -418,7 +418,7 @@ public sealed class NvCustomDisplayService
         {
             ClassInstallHeader = header,
             StateChange = stateChange,
-            Scope = 2, // DICS_FLAG_CONFIGSPECIFIC
+            Scope = NativeMethods.DICS_FLAG_CONFIGSPECIFIC,
             HwProfile = 0
         };
         return NativeMethods.SetupDiSetClassInstallParams(set, ref data, ref pcp, (uint)System.Runtime.InteropServices.Marshal.SizeOf<NativeMethods.SP_PROPCHANGE_PARAMS>())
