@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
 using Microsoft.Win32;
-using PriveLix.Services;
 using static PriveLix.Services.NativeMethods;
 
 namespace PriveLix.Services;
@@ -189,7 +188,7 @@ public sealed class EdidOverrideService
 
         // The restart result is ignored; removal is already persisted, and the message says
         // re-detected either way.
-        RestartMonitors(out var err);
+        RestartMonitors(out _);
         detail = "Removed all custom resolutions; monitor re-detected.";
         return true;
     }
